@@ -9,5 +9,5 @@ public sealed class FieldDeinterlacersPlugin : IPlugin
     public string Url => PluginSource.Url;
 
     public IReadOnlyList<IDeinterlacer> Deinterlacers { get; } =
-        [new YadifDeinterlacer(), new BwdifDeinterlacer()];
+        [new YadifDeinterlacer(), new BwdifDeinterlacer(), new FilmDeinterlacer()];
 }

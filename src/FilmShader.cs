@@ -68,6 +68,34 @@ internal static class FilmShader
         "                  combing(laterField, uv, up, down) * missing, 0, 1);\n" +
         "}";
 
+    /// <summary>The block pass, drawn at one pixel a block: each pixel averages the vote pass over
+    /// the frame pixels whose uv the matching pass maps onto it, so that each reads its own
+    /// block's votes from s5. Those are the 16x16 blocks where the size divides by 16.</summary>
+    public const string BlockSource =
+        "sampler2D votes : register(s0);\n" +
+        "float4 dimensions : register(c0); // the vote pass's inverse width/height, width/height\n" +
+        "\n" +
+        "static const float BlockSize = 16.0;\n" +
+        "\n" +
+        "float4 main(float2 uv : TEXCOORD0) : COLOR\n" +
+        "{\n" +
+        "    float2 blocks = ceil(dimensions.zw / BlockSize);\n" +
+        "    float2 block = floor(uv * blocks);\n" +
+        "    // The block starts at or just after this pixel and is at most 16 wide and high.\n" +
+        "    float2 first = floor(block / blocks * dimensions.zw);\n" +
+        "    float2 sum = 0;\n" +
+        "    float count = 0;\n" +
+        "    for (int y = 0; y <= BlockSize; y++)\n" +
+        "        for (int x = 0; x <= BlockSize; x++)\n" +
+        "        {\n" +
+        "            float2 centre = (first + float2(x, y) + 0.5) * dimensions.xy;\n" +
+        "            float inside = all(floor(centre * blocks) == block);\n" +
+        "            sum += tex2D(votes, centre).rg * inside;\n" +
+        "            count += inside;\n" +
+        "        }\n" +
+        "    return float4(sum / count, 0, 1);\n" +
+        "}";
+
     /// <summary>The matching pass, falling back to bwdif where no field fits.</summary>
     public const string Source = Combing + "\n#define UNMATCHED bwdif(uv, row, height, up, down)" + Matching;
 }

@@ -3,7 +3,7 @@ using Xunit;
 namespace ZalnoTia.Plugin.FieldDeinterlacers.Tests;
 
 /// <summary>The deinterlacers as the player finds them, drawn through the renderer stand-in on
-/// small clips made here.</summary>
+/// small clips made here. The size divides into no 16x16 blocks, so Film's blocks are partial.</summary>
 public sealed class DeinterlacerTests : IDisposable
 {
     private const int Width = 24, Height = 20;
@@ -17,7 +17,7 @@ public sealed class DeinterlacerTests : IDisposable
         var plugin = Assert.Single(Player.Load(typeof(FieldDeinterlacersPlugin).Assembly.Location));
         Assert.Equal("Field deinterlacers", plugin.Name);
         Assert.Equal("https://www.vendor.example/zalnotia/plugins/", plugin.Url);
-        Assert.Equal(["Yadif", "Bwdif"], plugin.Deinterlacers.Select(d => d.Name));
+        Assert.Equal(["Yadif", "Bwdif", "Film"], plugin.Deinterlacers.Select(d => d.Name));
     }
 
     /// <summary>Detail across and a smooth ramp down, since a row brighter or darker than both
@@ -69,6 +69,32 @@ public sealed class DeinterlacerTests : IDisposable
         var field = first ? new Field(current, current, Ramp(2), parity, true) : new Field(Ramp(2), current, current, parity, false);
         Assert.Equal(renderer.Read(current), Deinterlace(name, field));
     }
+
+    /// <summary>Film: progressive pictures moving sideways, each frame's two fields from one
+    /// picture.</summary>
+    [Fact]
+    public void FilmGivesBackTheSourcePictures()
+    {
+        var pictures = Enumerable.Range(0, 3).Select(k => Frame((x, y, channel) => Moving(k, x, y, channel))).ToArray();
+        float[] source = renderer.Read(pictures[1]);
+        foreach (var field in Fields(pictures))
+        {
+            Assert.Equal(source, Deinterlace("Film", field));
+            Assert.NotEqual(source, Deinterlace("Bwdif", field));
+        }
+    }
+
+    /// <summary>True interlaced motion, where neither neighbouring field fits: Film falls back
+    /// to bwdif.</summary>
+    [Fact]
+    public void FilmFallsBackToBwdifWhereNoFieldFits()
+    {
+        foreach (var field in Fields(Interlaced(Moving)))
+            Assert.Equal(Deinterlace("Bwdif", field), Deinterlace("Film", field));
+    }
+
+    private static float Moving(float time, int x, int y, int channel) =>
+        0.5f + 0.25f * MathF.Sin(0.7f * (x - 3 * time) + channel) + 0.15f * MathF.Cos(0.5f * y + channel);
 
     private ITexture[] Interlaced(Func<float, int, int, int, float> picture) =>
         Enumerable.Range(0, 3).Select(k => Frame((x, y, channel) => picture(2 * k + y % 2, x, y, channel))).ToArray();
