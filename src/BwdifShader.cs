@@ -57,8 +57,8 @@ internal static class BwdifShader
         "    float3 diff = max(temporal0 * 0.5, max(temporal1, temporal2));\n" +
         "\n" +
         "    // Spatial check, skipped within two rows of the edge as FFmpeg does.\n" +
-        "    float3 above2 = at(earlierField, uv, -2) + at(laterField, uv, -2);\n" +
-        "    float3 below2 = at(earlierField, uv, 2) + at(laterField, uv, 2);\n" +
+        "    float3 above2 = at(earlierField, uv, -SpatialReach) + at(laterField, uv, -SpatialReach);\n" +
+        "    float3 below2 = at(earlierField, uv, SpatialReach) + at(laterField, uv, SpatialReach);\n" +
         "    float3 b = above2 * 0.5 - c;\n" +
         "    float3 f = below2 * 0.5 - e;\n" +
         "    float3 high = max(max(d - e, d - c), min(b, f));\n" +
@@ -68,8 +68,8 @@ internal static class BwdifShader
         "\n" +
         "    // Four rows either side are needed; nearer the edge it is a plain average.\n" +
         "    float3 outer = at(currentFrame, uv, -3) + at(currentFrame, uv, 3);\n" +
-        "    float3 far = at(earlierField, uv, -4) + at(laterField, uv, -4)\n" +
-        "               + at(earlierField, uv, 4) + at(laterField, uv, 4);\n" +
+        "    float3 far = at(earlierField, uv, -FilterReach) + at(laterField, uv, -FilterReach)\n" +
+        "               + at(earlierField, uv, FilterReach) + at(laterField, uv, FilterReach);\n" +
         "    float3 moving = ((HighFrequency0 * (p2 + n2) - HighFrequency1 * (above2 + below2) + HighFrequency2 * far) * 0.25\n" +
         "                    + LowFrequency0 * (c + e) - LowFrequency1 * outer) / Scale;\n" +
         "    float3 still = (Spatial0 * (c + e) - Spatial1 * outer) / Scale;\n" +
